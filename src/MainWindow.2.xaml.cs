@@ -1,4 +1,3 @@
-using Infragistics.Controls.Editors;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -17,18 +16,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using TuningLibrary.BL.Entities.Adaption;
 using TuningLibrary.BL.Entities.Command;
-using TuningLibrary.BL.Entities.Data;
 using TuningLibrary.BL.Entities.Device;
-using TuningLibrary.BL.Entities.Map;
 using TuningLibrary.BL.Entities.Security;
 using TuningLibrary.BL.Enum.Shared;
-using TuningLibrary.BL.Factories.Map;
-using TuningLibrary.BL.Factories.Member;
-using TuningLibrary.BL.Factories.Serialization;
 using TuningLibrary.BL.Factories.Tuning;
-using TuningLibrary.BL.Methods.Tuning;
 
 namespace DeviceManager.WPF
 {

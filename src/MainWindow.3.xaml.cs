@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Xceed.Wpf.Toolkit;
 using System.Net.NetworkInformation;
 
 using DeviceManager.WPF;

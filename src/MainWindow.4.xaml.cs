@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TuningLibrary.BL.Entities.Command;
-using TuningLibrary.BL.Entities.Hardware;
+using TuningLibrary.BL.Entities.HardwareReleaseType;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.BL.Enum.Shared;
 using TuningLibrary.BL.Factories.ConnectionFactory;
@@ -340,7 +340,7 @@ namespace DeviceManager.WPF
                                                             {
                                                                 this.BlacklistConnectedDevice(newProductInfo, conFactory);
 
-                                                                System.Windows.MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                                                this.Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                                                 // connectionFactory is not assigned here. Setting
                                                                 // the flag makes the next port iteration stop at the
                                                                 // check above, and the next pass of the while loop
@@ -394,7 +394,7 @@ namespace DeviceManager.WPF
                                                             {
                                                                 this.BlacklistConnectedDevice(newProductInfo, conFactory);
 
-                                                                System.Windows.MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                                                this.Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                                                 this.BreakOutOfConnectionLoop = true;
                                                                 this.SetConnectionImage("disconnected");
                                                                 continue;
@@ -565,7 +565,7 @@ namespace DeviceManager.WPF
                                         // and realtime data is processed only while the tester tab
                                         // is visible. Otherwise each read only refreshes
                                         // lastActiveConnectionTime.
-                                        if (this.testerTabPage.Visibility == Visibility.Visible)
+                                        if ((Visibility)this.Dispatcher.Invoke(new Func<Visibility>(() => this.testerTabPage.Visibility)) == Visibility.Visible)
                                         {
                                             this.PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", System.TypeCode.Int32));
 
@@ -734,7 +734,7 @@ namespace DeviceManager.WPF
                         if (testRealTimeData.Length == 27 && testRealTimeData[9] == 0xFA)
                         {
                             //not bootloader mode
-                            if (this.deviceControllerPanel.IsVisible == true && this.ProductInfo != null)
+                            if ((bool)this.Dispatcher.Invoke(new Func<bool>(() => this.deviceControllerPanel.IsVisible)) == true && this.ProductInfo != null)
                             {
                                 // If the same device was already shown, its data is reloaded only
                                 // when its SoftwareVersion has changed.

@@ -295,8 +295,8 @@ namespace DeviceManager.WPF
             {
                 // Only exceptions from reading or walking the table land here. Exceptions inside
                 // the panel update are logged in ProcessTableLimitDataSet.
-                MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact " +
-                    "your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact " +
+                    "your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error)));
                 return false;
             }
         }

@@ -362,13 +362,13 @@ namespace DeviceManager.WPF
                         //we are here because the limit table failed to be read! 
                         LimitRead = false;
 
-                        if (deviceControllerPanel.IsVisible)
+                        if ((bool)this.Dispatcher.Invoke(new Func<bool>(() => deviceControllerPanel.IsVisible)))
                         {
                             if (i >= 3)
                             {
                                 BreakOutOfConnectionLoop = true;
                                 Thread.Sleep(250);
-                                MessageBox.Show(Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", MessageBoxButton.OK, MessageBoxImage.Error)));
                                 return;
                             }
 

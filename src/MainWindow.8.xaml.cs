@@ -7,13 +7,10 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Infragistics.Controls.Interactions;
 using Microsoft.VisualBasic.Devices;
-using TuningLibrary.BL.Entities.DataStructures;
 using TuningLibrary.BL.Entities;
 using System.IO;
 using TuningLibrary.BL.Entities.Command;
-using TuningLibrary.BL.Entities.Communication;
 using System.Collections.Concurrent;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
@@ -49,7 +46,7 @@ namespace DeviceManager.WPF
         /// <summary>
         /// Both addresses are replaced in the constructor before StartApplication runs.
         /// </summary>
-        private string PortalWCFUrl = "http://localhost:8731/Design_Time_Addresses/Alvivo.WCF/AlvivoService.svc";
+        internal string PortalWCFUrl = "http://localhost:8731/Design_Time_Addresses/Alvivo.WCF/AlvivoService.svc";
         private string SecurityWCFUrl = "http://localhost:8731/Design_Time_Addresses/Security.WCF/SecurityService.svc";
         private DateTime lastActiveConnectionTime = DateTime.Now;
         private bool resetComs = true;
@@ -263,6 +260,8 @@ namespace DeviceManager.WPF
                 this.SetupUICallback(true, "");
                 // Clear the controls
                 ClearControlsToDefaults();
+                //load the blacklist stored in the settings before the portal's is downloaded
+                GeneratedBlacklistedDevicesList();
                 //start the black listing thread
                 BlacklistingThread = new Thread(new ThreadStart(BlackListingDoWork));
                 // IsBackground lets the process end without waiting for this loop. The threads

@@ -19,16 +19,12 @@ using TuningLibrary.BL.Entities.Branding;
 using System.Diagnostics;
 using TuningLibrary.BL.Entities.Command;
 using TuningLibrary.BL.Factories.ConnectionFactory;
-using TuningLibrary.BL.SharedControls.Diagnostics;
 using System.IO;
 using DeviceManager.WPF.Controls.Login;
 using DeviceManager.WPF.Controls.SearchDevice;
 using TuningLibrary.BL.SharedControls.Connection;
 using System.Threading.Tasks;
-using TuningLibrary.BL.SharedControls.ConnectTo;
 using TuningLibrary.BL.Methods;
-using TuningLibrary.BL.SharedControls.VersionCheck;
-using TuningLibrary.BL.SharedControls.NameDevice;
 using System.Drawing.Printing;
 using System.Drawing;
 using System.IO.Ports;
@@ -37,9 +33,7 @@ using TuningLibrary.BL.SharedControls.FirmwareSelection;
 using DeviceManager.WPF.ViewModel;
 using Microsoft.Win32;
 using DeviceManager.WPF.Entities.User;
-using DeviceManager.WPF.Views;
 using System.ComponentModel;
-using Infragistics.Controls.Charts;
 using Newtonsoft.Json;
 
 namespace DeviceManager.WPF
@@ -54,12 +48,12 @@ namespace DeviceManager.WPF
 
         TuningLibrary.BL.Entities.Device.Device ConnectedDeviceDetails = new TuningLibrary.BL.Entities.Device.Device();
         ApplicationViewModel ApplicationDataViewModel = new ApplicationViewModel();
-        User SessionUser = new User();
+        User SessionUser;
         TuningLibrary.BL.SharedControls.Settings.Settings SettingsForm;
         Login loginWindow;
         Serialise serialiseWindow;
 
-        public ProductV4 ProductInfo = new ProductV4();
+        public ProductV4 ProductInfo;
 
         bool PauseDeviceConnectionThread = false;
         public ConnectionFactory connectionFactory;
@@ -553,7 +547,7 @@ namespace DeviceManager.WPF
                     if (bootloaderBoot == null || bootloaderBoot.Length == 0 || bootloaderBoot[0] != (int)TuningLibrary.BL.Enum.Shared.eBootLoaderMode.SisterMode248)
                     {
                         PauseDeviceConnectionThread = false;
-                        MessageBox.Show(Application.Current.MainWindow, "Device did not return 248. Process stopped!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "Device did not return 248. Process stopped!", "Error", MessageBoxButton.OK, MessageBoxImage.Error)));
                     }
                     else
                     {
@@ -623,14 +617,14 @@ namespace DeviceManager.WPF
                         else
                         {
                             StartConnectionAgain();
-                            MessageBox.Show(Application.Current.MainWindow, "The com port is open. Please close all other programs that could lock the port and try again!","Locked COM Port",MessageBoxButton.OK,MessageBoxImage.Error);
+                            this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The com port is open. Please close all other programs that could lock the port and try again!","Locked COM Port",MessageBoxButton.OK,MessageBoxImage.Error)));
                         }
                     }
                 }
                 else
                 {
                     StartConnectionAgain();
-                    MessageBox.Show(Application.Current.MainWindow, "The efm8load.exe file is missing. Please contact support or try again!", "Missing file", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The efm8load.exe file is missing. Please contact support or try again!", "Missing file", MessageBoxButton.OK, MessageBoxImage.Error)));
                 }
 
                 
