@@ -20,8 +20,6 @@ namespace TuningLibrary.BL.SharedControls.Download
         private readonly string url;
         private readonly string folder;
         private readonly string filePath;
-        private WebClient client;
-        private bool finished;
 
         /// <summary>
         /// Creates the dialog; the download starts when the dialog is loaded.
@@ -37,13 +35,10 @@ namespace TuningLibrary.BL.SharedControls.Download
             {
                 this.url = url;
                 this.folder = AppDomain.CurrentDomain.BaseDirectory;
-                this.filePath = Path.Combine(this.folder, Path.GetFileName(fileName));
+                this.filePath = Path.Combine(this.folder, fileName);
                 this.InitializeComponent();
                 this.Title = title;
-                if (progressBrush != null)
-                {
-                    this.progressBar.Foreground = progressBrush;
-                }
+                this.progressBar.Foreground = progressBrush;
                 this.statusTextBlock.Text = "Downloading " + fileName + "...";
             }
             catch (Exception ex)
@@ -59,15 +54,15 @@ namespace TuningLibrary.BL.SharedControls.Download
         {
             try
             {
-                this.client = new WebClient();
-                this.client.DownloadProgressChanged += this.Client_DownloadProgressChanged;
-                this.client.DownloadFileCompleted += this.Client_DownloadFileCompleted;
-                this.client.DownloadFileAsync(new Uri(this.url), this.filePath);
+                WebClient client = new WebClient();
+                client.DownloadProgressChanged += this.Client_DownloadProgressChanged;
+                client.DownloadFileCompleted += this.Client_DownloadFileCompleted;
+                client.DownloadFileAsync(new Uri(this.url), this.filePath);
             }
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured starting the download of " + this.url + ". Error: " + ex.ToString());
-                this.Fail(ex, true);
+                this.Fail(ex);
             }
         }
 
@@ -78,17 +73,7 @@ namespace TuningLibrary.BL.SharedControls.Download
         {
             try
             {
-                if (e.TotalBytesToReceive > 0)
-                {
-                    this.progressBar.IsIndeterminate = false;
-                    this.progressBar.Value = e.ProgressPercentage;
-                    this.statusTextBlock.Text = "Downloaded " + (e.BytesReceived / 1024) + " of " + (e.TotalBytesToReceive / 1024) + " KB (" + e.ProgressPercentage + "%)";
-                }
-                else
-                {
-                    this.progressBar.IsIndeterminate = true;
-                    this.statusTextBlock.Text = "Downloaded " + (e.BytesReceived / 1024) + " KB";
-                }
+                this.progressBar.Value = e.ProgressPercentage;
             }
             catch (Exception ex)
             {
@@ -104,38 +89,27 @@ namespace TuningLibrary.BL.SharedControls.Download
         {
             try
             {
-                if (e.Cancelled)
-                {
-                    DeleteFile(this.filePath);
-                    return;
-                }
                 if (e.Error != null)
                 {
-                    TuningFactory.LogError("An error occured downloading " + this.url + ". Error: " + e.Error.ToString());
-                    this.Fail(e.Error, true);
-                    return;
+                    throw e.Error;
                 }
-                this.progressBar.IsIndeterminate = false;
-                this.progressBar.Value = 100;
                 if (this.filePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                 {
-                    this.statusTextBlock.Text = "Unpacking " + Path.GetFileName(this.filePath) + "...";
+                    this.statusTextBlock.Text = "Unpacking...";
                     ExtractZip(this.filePath, this.folder);
                     File.Delete(this.filePath);
                 }
-                this.Finish(true);
+                this.DialogResult = true;
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured unpacking " + this.filePath + ". Error: " + ex.ToString());
-                this.Fail(ex, false);
+                TuningFactory.LogError("An error occured downloading " + this.url + ". Error: " + ex.ToString());
+                this.Fail(ex);
             }
         }
 
         /// <summary>
-        /// Unpacks every entry of a zip file into a folder, overwriting existing files. A file
-        /// that cannot be overwritten because it is in use (a loaded DLL, for instance) is left
-        /// alone when its content is the same, or else renamed to *.old first.
+        /// Unpacks every entry of a zip file into a folder, overwriting existing files.
         /// </summary>
         /// <param name="zipPath">The zip file.</param>
         /// <param name="targetFolder">The folder to unpack into.</param>
@@ -143,48 +117,18 @@ namespace TuningLibrary.BL.SharedControls.Download
         {
             try
             {
-                string root = Path.GetFullPath(targetFolder);
-                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                {
-                    root += Path.DirectorySeparatorChar;
-                }
                 using (ZipArchive archive = ZipFile.OpenRead(zipPath))
                 {
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
-                        string target = Path.GetFullPath(Path.Combine(root, entry.FullName));
-                        if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                        {
-                            throw new IOException("The zip entry '" + entry.FullName + "' points outside the folder " + root + ".");
-                        }
+                        string target = Path.Combine(targetFolder, entry.FullName);
                         if (entry.Name.Length == 0)
                         {
                             Directory.CreateDirectory(target);
                             continue;
                         }
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        try
-                        {
-                            entry.ExtractToFile(target, true);
-                        }
-                        catch (IOException)
-                        {
-                            if (!File.Exists(target))
-                            {
-                                throw;
-                            }
-                            if (SameContent(entry, target))
-                            {
-                                continue;
-                            }
-                            string oldPath = target + ".old";
-                            if (File.Exists(oldPath))
-                            {
-                                File.Delete(oldPath);
-                            }
-                            File.Move(target, oldPath);
-                            entry.ExtractToFile(target, true);
-                        }
+                        entry.ExtractToFile(target, true);
                     }
                 }
             }
@@ -196,159 +140,19 @@ namespace TuningLibrary.BL.SharedControls.Download
         }
 
         /// <summary>
-        /// Tells whether a zip entry holds exactly the bytes of an existing file.
-        /// </summary>
-        /// <param name="entry">The zip entry.</param>
-        /// <param name="path">The existing file.</param>
-        /// <returns>True when both have the same length and bytes.</returns>
-        private static bool SameContent(ZipArchiveEntry entry, string path)
-        {
-            try
-            {
-                if (new FileInfo(path).Length != entry.Length)
-                {
-                    return false;
-                }
-                using (Stream a = entry.Open())
-                using (Stream b = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    byte[] bufferA = new byte[81920];
-                    byte[] bufferB = new byte[81920];
-                    while (true)
-                    {
-                        int readA = ReadFully(a, bufferA);
-                        int readB = ReadFully(b, bufferB);
-                        if (readA != readB)
-                        {
-                            return false;
-                        }
-                        if (readA == 0)
-                        {
-                            return true;
-                        }
-                        for (int i = 0; i < readA; i++)
-                        {
-                            if (bufferA[i] != bufferB[i])
-                            {
-                                return false;
-                            }
-                        }
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured comparing " + path + " with the zip entry. Error: " + ex.ToString());
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// Reads until the buffer is full or the stream ends.
-        /// </summary>
-        /// <param name="stream">The stream to read.</param>
-        /// <param name="buffer">The buffer to fill.</param>
-        /// <returns>The number of bytes read; less than the buffer only at the end.</returns>
-        private static int ReadFully(Stream stream, byte[] buffer)
-        {
-            try
-            {
-                int total = 0;
-                int read;
-                while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
-                {
-                    total += read;
-                }
-                return total;
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured reading a stream. Error: " + ex.ToString());
-                throw;
-            }
-        }
-
-        /// <summary>
         /// Shows the error and closes with DialogResult false.
         /// </summary>
         /// <param name="error">The error.</param>
-        /// <param name="deleteDownload">True to delete the (partly) downloaded file.</param>
-        private void Fail(Exception error, bool deleteDownload)
+        private void Fail(Exception error)
         {
             try
             {
-                if (deleteDownload)
-                {
-                    DeleteFile(this.filePath);
-                }
                 MessageBox.Show(this, "The download of " + this.url + " failed. Error: " + error.Message, "Download failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.DialogResult = false;
             }
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured reporting a failed download. Error: " + ex.ToString());
-            }
-            finally
-            {
-                this.Finish(false);
-            }
-        }
-
-        /// <summary>
-        /// Closes the dialog with the given result.
-        /// </summary>
-        /// <param name="result">The DialogResult.</param>
-        private void Finish(bool result)
-        {
-            try
-            {
-                this.finished = true;
-                this.DialogResult = result;
-            }
-            catch (InvalidOperationException)
-            {
-                // Not shown with ShowDialog: there is no DialogResult, so just close.
-                this.Close();
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured closing the download dialog. Error: " + ex.ToString());
-            }
-        }
-
-        /// <summary>
-        /// Cancels a running download when the user closes the dialog.
-        /// </summary>
-        private void Window_Closing(object sender, CancelEventArgs e)
-        {
-            try
-            {
-                if (!this.finished && this.client != null && this.client.IsBusy)
-                {
-                    this.client.CancelAsync();
-                }
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured cancelling the download. Error: " + ex.ToString());
-            }
-        }
-
-        /// <summary>
-        /// Deletes a file when it exists.
-        /// </summary>
-        /// <param name="path">The file.</param>
-        private static void DeleteFile(string path)
-        {
-            try
-            {
-                if (File.Exists(path))
-                {
-                    File.Delete(path);
-                }
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured deleting " + path + ". Error: " + ex.ToString());
             }
         }
     }

@@ -1,7 +1,7 @@
 // Stand-in written for the device manager: replaces the maker's TuningLibrary (not available).
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
+using System.Linq;
 using System.Windows;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
@@ -10,18 +10,15 @@ namespace TuningLibrary.BL.SharedControls.FirmwareSelection
 {
     /// <summary>
     /// Lists the firmware files the download server holds for one hardware release and hands
-    /// the chosen file's URL to the download callback. Closing without a download calls the
-    /// close callback.
+    /// the chosen file's URL to the download callback. Closing the window calls the close callback.
     /// </summary>
     public partial class FirmwareSelection : Window
     {
         private const string FirmwareFolderUrl = "http://alvivo.example/firmware/";
 
-        private readonly int hardwareReleaseTypeID;
         private readonly Action<string> download;
         private readonly Action close;
-        private string folderUrl = "";
-        private bool finished;
+        private readonly string folderUrl;
 
         /// <summary>
         /// Creates the window; the listing is read when the window is loaded.
@@ -30,12 +27,11 @@ namespace TuningLibrary.BL.SharedControls.FirmwareSelection
         /// <param name="download">Called with the chosen file's full URL.</param>
         /// <param name="firmwareTypeLocked">The device's firmware type lock (kept for the caller; the server listing does not say which lock a file needs, so it is not used).</param>
         /// <param name="firmwareNumberLocked">The device's firmware number lock (kept for the caller; the server listing does not say which lock a file needs, so it is not used).</param>
-        /// <param name="close">Called once when the window closes without a download.</param>
+        /// <param name="close">Called when the window closes.</param>
         public FirmwareSelection(int hardwareReleaseTypeID, Action<string> download, int firmwareTypeLocked, int firmwareNumberLocked, Action close)
         {
             try
             {
-                this.hardwareReleaseTypeID = hardwareReleaseTypeID;
                 this.download = download;
                 this.close = close;
                 this.folderUrl = FirmwareFolderUrl + hardwareReleaseTypeID + "/";
@@ -48,47 +44,23 @@ namespace TuningLibrary.BL.SharedControls.FirmwareSelection
         }
 
         /// <summary>
-        /// Reads the folder listing on a worker thread and shows the files (not folders) in the list.
+        /// Reads the folder listing and shows the files (not folders) in the list.
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
-                string url = this.folderUrl;
-                Task.Factory.StartNew(() => SharedDeviceMethods.ListDirectoryFolders(url)).ContinueWith(task =>
-                {
-                    try
-                    {
-                        List<string> files = new List<string>();
-                        if (!task.IsFaulted && task.Result != null)
-                        {
-                            foreach (string name in task.Result)
-                            {
-                                if (!string.IsNullOrWhiteSpace(name) && !name.EndsWith("/"))
-                                {
-                                    files.Add(name);
-                                }
-                            }
-                        }
-                        else if (task.IsFaulted)
-                        {
-                            TuningFactory.LogError("An error occured listing the firmware files. Error: " + task.Exception.ToString());
-                        }
-                        this.firmwareListBox.ItemsSource = files;
-                        this.downloadButton.IsEnabled = files.Count > 0;
-                        this.statusTextBlock.Text = files.Count > 0
-                            ? "Select the firmware file to download:"
-                            : "No firmware files are available for this hardware release (" + this.hardwareReleaseTypeID + "), or the download server could not be reached.";
-                    }
-                    catch (Exception ex)
-                    {
-                        TuningFactory.LogError("An error occured showing the firmware files. Error: " + ex.ToString());
-                    }
-                }, TaskScheduler.FromCurrentSynchronizationContext());
+                List<string> names = SharedDeviceMethods.ListDirectoryFolders(this.folderUrl) ?? new List<string>();
+                List<string> files = names.Where(name => !name.EndsWith("/")).ToList();
+                this.firmwareListBox.ItemsSource = files;
+                this.downloadButton.IsEnabled = files.Count > 0;
+                this.statusTextBlock.Text = files.Count > 0
+                    ? "Select the firmware file to download:"
+                    : "No firmware files are available for this hardware release, or the download server could not be reached.";
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured loading the firmware selection window. Error: " + ex.ToString());
+                TuningFactory.LogError("An error occured listing the firmware files. Error: " + ex.ToString());
             }
         }
 
@@ -105,12 +77,7 @@ namespace TuningLibrary.BL.SharedControls.FirmwareSelection
                     MessageBox.Show(this, "Please select a firmware file first.", "No firmware selected", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
-                this.finished = true;
-                string url = this.folderUrl + Uri.EscapeDataString(name);
-                if (this.download != null)
-                {
-                    this.download(url);
-                }
+                this.download(this.folderUrl + Uri.EscapeDataString(name));
                 this.Close();
             }
             catch (Exception ex)
@@ -135,21 +102,13 @@ namespace TuningLibrary.BL.SharedControls.FirmwareSelection
         }
 
         /// <summary>
-        /// Calls the close callback once when the window closes without a download.
+        /// Calls the close callback when the window has closed.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
             try
             {
-                if (this.finished)
-                {
-                    return;
-                }
-                this.finished = true;
-                if (this.close != null)
-                {
-                    this.close();
-                }
+                this.close();
             }
             catch (Exception ex)
             {

@@ -1,6 +1,5 @@
 // Stand-in written for the device manager: replaces the maker's TuningLibrary (not available).
 using System;
-using System.Collections.Generic;
 using System.Windows;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
@@ -24,7 +23,6 @@ namespace TuningLibrary.BL.SharedControls.Settings
         private string storedColour = "";
         private string storedBluetooth = "";
         private string storedDelay = "";
-        private bool closeCalled;
 
         /// <summary>
         /// Creates the settings window and loads the stored values.
@@ -66,9 +64,9 @@ namespace TuningLibrary.BL.SharedControls.Settings
         {
             try
             {
-                this.storedColour = ConfigurationMethods.RetrieveSettings(ColourKey, TypeCode.String) ?? "";
-                this.storedBluetooth = ConfigurationMethods.RetrieveSettings(BluetoothKey, TypeCode.String) ?? "";
-                this.storedDelay = ConfigurationMethods.RetrieveSettings(DelayKey, TypeCode.String) ?? "";
+                this.storedColour = ConfigurationMethods.RetrieveSettings(ColourKey, TypeCode.String);
+                this.storedBluetooth = ConfigurationMethods.RetrieveSettings(BluetoothKey, TypeCode.String);
+                this.storedDelay = ConfigurationMethods.RetrieveSettings(DelayKey, TypeCode.String);
                 bool bluetooth;
                 this.colourTextBox.Text = this.storedColour;
                 this.bluetoothCheckBox.IsChecked = bool.TryParse(this.storedBluetooth.Trim(), out bluetooth) && bluetooth;
@@ -89,13 +87,13 @@ namespace TuningLibrary.BL.SharedControls.Settings
             {
                 string colour;
                 string delay;
-                if (!TryParseColour(this.colourTextBox.Text, out colour))
+                if (!SettingsValidation.TryParseColour(this.colourTextBox.Text, out colour))
                 {
                     MessageBox.Show(this, "The loading indicator colour must be three numbers from 0 to 255 separated by commas, for example 0,120,215. Nothing was saved.", "Invalid colour", MessageBoxButton.OK, MessageBoxImage.Warning);
                     this.colourTextBox.Focus();
                     return;
                 }
-                if (!TryParseDelay(this.delayTextBox.Text, out delay))
+                if (!SettingsValidation.TryParseDelay(this.delayTextBox.Text, out delay))
                 {
                     MessageBox.Show(this, "The Bluetooth device delay must be a whole number of milliseconds (0 or more). Nothing was saved.", "Invalid delay", MessageBoxButton.OK, MessageBoxImage.Warning);
                     this.delayTextBox.Focus();
@@ -103,27 +101,20 @@ namespace TuningLibrary.BL.SharedControls.Settings
                 }
                 string bluetooth = this.bluetoothCheckBox.IsChecked == true ? "True" : "False";
 
-                List<KeyValuePair<string, string>> changed = new List<KeyValuePair<string, string>>();
                 if (colour != this.storedColour)
                 {
-                    changed.Add(new KeyValuePair<string, string>(ColourKey, colour));
+                    ConfigurationMethods.SaveSettings(ColourKey, colour);
+                    this.setupUi(false, ColourKey);
                 }
                 if (bluetooth != this.storedBluetooth)
                 {
-                    changed.Add(new KeyValuePair<string, string>(BluetoothKey, bluetooth));
+                    ConfigurationMethods.SaveSettings(BluetoothKey, bluetooth);
+                    this.setupUi(false, BluetoothKey);
                 }
                 if (delay != this.storedDelay)
                 {
-                    changed.Add(new KeyValuePair<string, string>(DelayKey, delay));
-                }
-
-                foreach (KeyValuePair<string, string> setting in changed)
-                {
-                    ConfigurationMethods.SaveSettings(setting.Key, setting.Value);
-                    if (this.setupUi != null)
-                    {
-                        this.setupUi(false, setting.Key);
-                    }
+                    ConfigurationMethods.SaveSettings(DelayKey, delay);
+                    this.setupUi(false, DelayKey);
                 }
                 this.Close();
             }
@@ -150,21 +141,13 @@ namespace TuningLibrary.BL.SharedControls.Settings
         }
 
         /// <summary>
-        /// Calls the close callback once when the window has closed.
+        /// Calls the close callback when the window has closed.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
             try
             {
-                if (this.closeCalled)
-                {
-                    return;
-                }
-                this.closeCalled = true;
-                if (this.close != null)
-                {
-                    this.close();
-                }
+                this.close();
             }
             catch (Exception ex)
             {

@@ -29,7 +29,7 @@ namespace TuningLibrary.BL.SharedControls.TermsAndConditions
                 this.accept = accept;
                 this.decline = decline;
                 this.InitializeComponent();
-                this.termsTextBox.Text = new TuningLibrary.BL.Entities.Branding.Branding(customerCode).TermsAndConditions ?? "";
+                this.termsTextBox.Text = new TuningLibrary.BL.Entities.Branding.Branding(customerCode).TermsAndConditions;
             }
             catch (Exception ex)
             {
@@ -44,16 +44,9 @@ namespace TuningLibrary.BL.SharedControls.TermsAndConditions
         {
             try
             {
-                if (this.answered)
-                {
-                    return;
-                }
                 this.answered = true;
                 this.Close();
-                if (this.accept != null)
-                {
-                    this.accept();
-                }
+                this.accept();
             }
             catch (Exception ex)
             {
@@ -77,18 +70,13 @@ namespace TuningLibrary.BL.SharedControls.TermsAndConditions
         }
 
         /// <summary>
-        /// Calls the decline callback once when the window closes without the terms being accepted.
+        /// Calls the decline callback when the window closes without the terms being accepted.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
             try
             {
-                if (this.answered)
-                {
-                    return;
-                }
-                this.answered = true;
-                if (this.decline != null)
+                if (!this.answered)
                 {
                     this.decline();
                 }

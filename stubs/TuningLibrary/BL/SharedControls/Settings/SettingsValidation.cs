@@ -1,5 +1,5 @@
 // Stand-in written for the device manager: replaces the maker's TuningLibrary (not available).
-// This part of the Settings class uses no WPF, so tests can compile this file on its own.
+// The checks of the settings window, apart from the window so that they need no WPF.
 using System;
 using System.Globalization;
 using TuningLibrary.BL.Factories.Tuning;
@@ -9,7 +9,7 @@ namespace TuningLibrary.BL.SharedControls.Settings
     /// <summary>
     /// Validation of the values edited in the settings window.
     /// </summary>
-    public partial class Settings
+    internal static class SettingsValidation
     {
         /// <summary>
         /// Checks a colour written as "R,G,B": exactly three whole numbers from 0 to 255
@@ -18,7 +18,7 @@ namespace TuningLibrary.BL.SharedControls.Settings
         /// <param name="text">The text entered.</param>
         /// <param name="normalised">The colour as stored, e.g. "0,120,215"; null when invalid.</param>
         /// <returns>True when the text is a valid colour.</returns>
-        public static bool TryParseColour(string text, out string normalised)
+        internal static bool TryParseColour(string text, out string normalised)
         {
             normalised = null;
             try
@@ -60,7 +60,7 @@ namespace TuningLibrary.BL.SharedControls.Settings
         /// <param name="text">The text entered.</param>
         /// <param name="normalised">The delay as stored, e.g. "250"; null when invalid.</param>
         /// <returns>True when the text is a valid delay.</returns>
-        public static bool TryParseDelay(string text, out string normalised)
+        internal static bool TryParseDelay(string text, out string normalised)
         {
             normalised = null;
             try
