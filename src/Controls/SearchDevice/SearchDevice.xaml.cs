@@ -18,11 +18,6 @@ namespace DeviceManager.WPF.Controls.SearchDevice
         private readonly Action closeCallback;
 
         /// <summary>
-        /// Set once the window has closed, so a late portal answer is ignored.
-        /// </summary>
-        private bool isClosed = false;
-
-        /// <summary>
         /// Creates the search device window. The caller sets Owner to the main window before showing it.
         /// </summary>
         /// <param name="closeCallback">Called when the window closes.</param>
@@ -57,21 +52,11 @@ namespace DeviceManager.WPF.Controls.SearchDevice
                     return;
                 }
 
-                MainWindow mainWindow = this.Owner as MainWindow;
-                if (mainWindow == null)
-                {
-                    this.messageTextBlock.Text = "The portal address is not known. Please open the search from the main window.";
-                    return;
-                }
-                string portalUrl = mainWindow.PortalWCFUrl;
+                string portalUrl = ((MainWindow)this.Owner).PortalWCFUrl;
 
                 this.messageTextBlock.Text = "Searching...";
                 this.searchButton.IsEnabled = false;
                 Device device = await Task.Run(() => SharedDeviceMethods.GetPortalDetails(portalUrl, serialNumber, true, 0, false));
-                if (this.isClosed)
-                {
-                    return;
-                }
                 this.searchButton.IsEnabled = true;
 
                 if (device == null)
@@ -96,11 +81,6 @@ namespace DeviceManager.WPF.Controls.SearchDevice
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured during the search device button click event. Error: " + ex.ToString());
-                if (!this.isClosed)
-                {
-                    this.searchButton.IsEnabled = true;
-                    this.messageTextBlock.Text = "An error occured searching for the device. Please try again.";
-                }
             }
         }
 
@@ -113,11 +93,7 @@ namespace DeviceManager.WPF.Controls.SearchDevice
         {
             try
             {
-                this.isClosed = true;
-                if (this.closeCallback != null)
-                {
-                    this.closeCallback();
-                }
+                this.closeCallback();
             }
             catch (Exception ex)
             {

@@ -37,10 +37,7 @@ namespace DeviceManager.WPF.Controls.Serailise
                 this.closeCallback = closeCallback;
 
                 // Built as the main window builds it: slots 3 to 0, each padded to three digits.
-                if (productInfo != null)
-                {
-                    this.serialNumberTextBox.Text = productInfo.DeviceSerialNumber3.ToString().PadLeft(3, '0') + " " + productInfo.DeviceSerialNumber2.ToString().PadLeft(3, '0') + " " + productInfo.DeviceSerialNumber1.ToString().PadLeft(3, '0') + " " + productInfo.DeviceSerialNumber0.ToString().PadLeft(3, '0');
-                }
+                this.serialNumberTextBox.Text = productInfo.DeviceSerialNumber3.ToString().PadLeft(3, '0') + " " + productInfo.DeviceSerialNumber2.ToString().PadLeft(3, '0') + " " + productInfo.DeviceSerialNumber1.ToString().PadLeft(3, '0') + " " + productInfo.DeviceSerialNumber0.ToString().PadLeft(3, '0');
 
                 this.batchNumberTextBox.Text = ConfigurationMethods.RetrieveSettings("LastUsedBatchNumber", TypeCode.String);
                 this.boardSerialNumberTextBox.Text = ConfigurationMethods.RetrieveSettings("LastUsedBoardNumber", TypeCode.String);
@@ -98,10 +95,7 @@ namespace DeviceManager.WPF.Controls.Serailise
         {
             try
             {
-                if (this.closeCallback != null)
-                {
-                    this.closeCallback();
-                }
+                this.closeCallback();
             }
             catch (Exception ex)
             {
