@@ -13,11 +13,10 @@ namespace DeviceManager.WPF.Controls
     public partial class WaitAnimation : UserControl
     {
         /// <summary>
-        /// Identifies the AnimationFill dependency property. The default is a frozen blue
-        /// (0,120,215), since a default value shared by every instance must not belong to a thread.
+        /// Identifies the AnimationFill dependency property.
         /// </summary>
         public static readonly DependencyProperty AnimationFillProperty = DependencyProperty.Register(
-            "AnimationFill", typeof(Brush), typeof(WaitAnimation), new PropertyMetadata(CreateDefaultFill()));
+            "AnimationFill", typeof(Brush), typeof(WaitAnimation), new PropertyMetadata(Brushes.DodgerBlue));
 
         /// <summary>
         /// Creates the control; the turning starts by itself when the control is loaded.
@@ -41,23 +40,6 @@ namespace DeviceManager.WPF.Controls
         {
             get { return (Brush)this.GetValue(AnimationFillProperty); }
             set { this.SetValue(AnimationFillProperty, value); }
-        }
-
-        /// <summary>
-        /// Builds the frozen default brush of AnimationFill.
-        /// </summary>
-        private static Brush CreateDefaultFill()
-        {
-            SolidColorBrush brush = new SolidColorBrush(Color.FromRgb(0, 120, 215));
-            try
-            {
-                brush.Freeze();
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured creating the wait animation colour. Error: " + ex.ToString());
-            }
-            return brush;
         }
     }
 }

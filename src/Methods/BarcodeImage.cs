@@ -43,73 +43,50 @@ namespace DeviceManager.WPF.Methods
         {
             try
             {
-                if (string.IsNullOrEmpty(encoded))
-                {
-                    throw new ArgumentException("There is no encoded barcode to draw.", "encoded");
-                }
-
-                if (moduleWidth < 1)
-                {
-                    throw new ArgumentOutOfRangeException("moduleWidth", moduleWidth, "The module width must be at least one pixel.");
-                }
-
                 int totalModules = 0;
                 foreach (char c in encoded)
                 {
-                    if (c < '1' || c > '4')
-                    {
-                        throw new ArgumentException("The encoded barcode may only hold the widths 1 to 4.", "encoded");
-                    }
-
                     totalModules += c - '0';
                 }
 
                 int width = (totalModules + (2 * QuietZoneModules)) * moduleWidth;
                 bool drawText = showText && !string.IsNullOrEmpty(text);
 
-                using (Font font = drawText ? this.CreateFont() : null)
+                using (Font font = drawText ? new Font("Arial", FontSize) : null)
                 {
                     int textHeight = drawText ? (int)Math.Ceiling(font.GetHeight()) + TextGap : 0;
                     Bitmap bitmap = new Bitmap(width, BarHeight + textHeight);
 
-                    try
+                    using (Graphics g = Graphics.FromImage(bitmap))
                     {
-                        using (Graphics g = Graphics.FromImage(bitmap))
+                        g.SmoothingMode = SmoothingMode.None;
+                        g.Clear(Color.White);
+
+                        int x = QuietZoneModules * moduleWidth;
+                        bool isBar = true;
+                        foreach (char c in encoded)
                         {
-                            g.SmoothingMode = SmoothingMode.None;
-                            g.Clear(Color.White);
-
-                            int x = QuietZoneModules * moduleWidth;
-                            bool isBar = true;
-                            foreach (char c in encoded)
+                            int elementWidth = (c - '0') * moduleWidth;
+                            if (isBar)
                             {
-                                int elementWidth = (c - '0') * moduleWidth;
-                                if (isBar)
-                                {
-                                    g.FillRectangle(Brushes.Black, x, 0, elementWidth, BarHeight);
-                                }
-
-                                x += elementWidth;
-                                isBar = !isBar;
+                                g.FillRectangle(Brushes.Black, x, 0, elementWidth, BarHeight);
                             }
 
-                            if (drawText)
+                            x += elementWidth;
+                            isBar = !isBar;
+                        }
+
+                        if (drawText)
+                        {
+                            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+                            using (StringFormat format = new StringFormat())
                             {
-                                g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                                using (StringFormat format = new StringFormat())
-                                {
-                                    format.Alignment = StringAlignment.Center;
-                                    format.LineAlignment = StringAlignment.Near;
-                                    RectangleF area = new RectangleF(0, BarHeight + TextGap, width, textHeight);
-                                    g.DrawString(text, font, Brushes.Black, area, format);
-                                }
+                                format.Alignment = StringAlignment.Center;
+                                format.LineAlignment = StringAlignment.Near;
+                                RectangleF area = new RectangleF(0, BarHeight + TextGap, width, textHeight);
+                                g.DrawString(text, font, Brushes.Black, area, format);
                             }
                         }
-                    }
-                    catch
-                    {
-                        bitmap.Dispose();
-                        throw;
                     }
 
                     return bitmap;
@@ -118,31 +95,6 @@ namespace DeviceManager.WPF.Methods
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured creating the barcode image. Error: " + ex.ToString());
-                throw;
-            }
-        }
-
-        /// <summary>
-        /// Creates the font for the text under the bars: Arial, or the generic sans-serif family when Arial is missing.
-        /// </summary>
-        /// <returns>The font; the caller disposes it.</returns>
-        private Font CreateFont()
-        {
-            try
-            {
-                foreach (FontFamily family in FontFamily.Families)
-                {
-                    if (string.Equals(family.Name, "Arial", StringComparison.OrdinalIgnoreCase))
-                    {
-                        return new Font(family, FontSize);
-                    }
-                }
-
-                return new Font(FontFamily.GenericSansSerif, FontSize);
-            }
-            catch (Exception ex)
-            {
-                TuningFactory.LogError("An error occured creating the barcode font. Error: " + ex.ToString());
                 throw;
             }
         }

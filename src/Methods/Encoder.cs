@@ -91,11 +91,6 @@ namespace DeviceManager.WPF.Methods
         {
             try
             {
-                if (value < 0 || value > Stop)
-                {
-                    throw new ArgumentOutOfRangeException("value", value, "A Code 128 symbol value is 0 to 106.");
-                }
-
                 return value == Stop ? Patterns.Substring(value * 6, 7) : Patterns.Substring(value * 6, 6);
             }
             catch (Exception ex)
