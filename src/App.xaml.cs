@@ -83,7 +83,11 @@ namespace DeviceManager.WPF
                 System.Configuration.Configuration _config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
                 if (String.IsNullOrEmpty(ConfigurationManager.AppSettings["LastUsedBatchNumber"]))
+                {
+                    // Add appends ",1" to a key that is there with an empty value.
+                    _config.AppSettings.Settings.Remove("LastUsedBatchNumber");
                     _config.AppSettings.Settings.Add("LastUsedBatchNumber", "1");
+                }
 
                 ConfigurationMethods.CreateSharedSettings(_config, "DeviceManager");
 

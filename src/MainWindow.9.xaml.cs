@@ -100,12 +100,14 @@ namespace DeviceManager.WPF
 
         /// <summary>
         /// Show only device id controls: the device's identity from its product info, read again,
-        /// without the tester tab; SetScreenAccess then offers the firmware upload.
+        /// without the tester tab; SetScreenAccess then offers the firmware upload. Live polling
+        /// stops, as the device in bootloader mode does not answer the realtime table.
         /// </summary>
         public void LoadDeviceDataDeviceInBootloaderFirstTime()
         {
             try
             {
+                this.LoadCompleted = false;
                 this.ProductInfo = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, false));
                 this.deviceControllerPanel.Visibility = Visibility.Visible;
                 this.testerTabPage.Visibility = Visibility.Collapsed;

@@ -208,7 +208,8 @@ namespace DeviceManager.Portal
 
         /// <summary>
         /// insertFirmwareLoadLog, insertUpgradeDowngradeDeviceLog, classifyDeviceV4: prints the record; classifying
-        /// sets Classified and, when isUpgrade is false, clears ForceAllowClassification. 1, or 0 for an unknown device.
+        /// sets Classified and, when isUpgrade is false, clears ForceAllowClassification; an upgrade to another
+        /// deviceSerialNo keeps the old SerialNo in OldSerialNo and takes the new one. 1, or 0 for an unknown device.
         /// </summary>
         private int? DeviceAction(string endpoint, NameValueCollection query)
         {
@@ -229,6 +230,11 @@ namespace DeviceManager.Portal
                     if (!isUpgrade)
                     {
                         device.ForceAllowClassification = false;
+                    }
+                    else if (!string.IsNullOrEmpty(query["deviceSerialNo"]) && query["deviceSerialNo"] != device.SerialNo)
+                    {
+                        device.OldSerialNo = device.SerialNo;
+                        device.SerialNo = query["deviceSerialNo"];
                     }
                 }
 

@@ -15,7 +15,7 @@ namespace Efm8Load
         /// <summary>
         /// Runs the stand-in; prints "[ 0 ]" and returns 0 when the arguments are "-p &lt;port&gt; &lt;file&gt;"
         /// and the whole file could be read. Otherwise it prints what is wrong and "[ n ]", and returns n:
-        /// 1 for bad arguments, 2 for a missing or unreadable file.
+        /// 1 for bad arguments, 2 for a missing, unreadable or empty file.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -30,7 +30,15 @@ namespace Efm8Load
                 else
                 {
                     byte[] firmware = File.ReadAllBytes(args[2]);
-                    Console.WriteLine("Loading " + args[2] + " on " + args[1] + " (" + firmware.Length + " bytes)");
+                    if (firmware.Length == 0)
+                    {
+                        Console.Error.WriteLine("The firmware file " + args[2] + " is empty.");
+                        code = 2;
+                    }
+                    else
+                    {
+                        Console.WriteLine("Loading " + args[2] + " on " + args[1] + " (" + firmware.Length + " bytes)");
+                    }
                 }
             }
             catch (Exception ex)
