@@ -49,6 +49,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 MessageBox.Show("An error occured starting your application. Please download te latest version or contact your service provider. Application will now exit!", "Startup failure", MessageBoxButton.OK, MessageBoxImage.Error);
+                Current.Shutdown();
             }
         }
 
@@ -67,11 +68,13 @@ namespace DeviceManager.WPF
                     // If no resource matches, indexing throws; the catch below then makes this
                     // check return false.
                     var res = Array.FindAll(resources, s => s.Contains("DeviceManager.WPF.exe.config"))[0];
-                    Stream stream = _asm.GetManifestResourceStream(res);
-                    if (stream != null)
+                    using (Stream stream = _asm.GetManifestResourceStream(res))
                     {
-                        using (var fileStream = new System.IO.FileStream(AppConfigPath, FileMode.Create, FileAccess.Write))
-                            stream.CopyTo(fileStream);
+                        if (stream != null)
+                        {
+                            using (var fileStream = new System.IO.FileStream(AppConfigPath, FileMode.Create, FileAccess.Write))
+                                stream.CopyTo(fileStream);
+                        }
                     }
                 }
                 // Checked again because nothing is written when the resource stream is null.

@@ -47,13 +47,15 @@ namespace DeviceManager.WPF
                     // Indexing [0] throws when no resource name matches; the catch below logs that
                     // and no file is written.
                     var resourceName = Array.FindAll(resources, s => s.Contains("efm8load.exe"))[0];
-                    var stream = assembly.GetManifestResourceStream(resourceName);
-                    // If the stream is null, no file is created, and the next call tries again.
-                    if (stream != null)
+                    using (var stream = assembly.GetManifestResourceStream(resourceName))
                     {
-                        using (var fileStream = new FileStream(exe, FileMode.Create, FileAccess.Write))
+                        // If the stream is null, no file is created, and the next call tries again.
+                        if (stream != null)
                         {
-                            stream.CopyTo(fileStream);
+                            using (var fileStream = new FileStream(exe, FileMode.Create, FileAccess.Write))
+                            {
+                                stream.CopyTo(fileStream);
+                            }
                         }
                     }
                     // This delay only happens after a first-time extraction attempt.
@@ -124,10 +126,19 @@ namespace DeviceManager.WPF
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
-            // After 10 seconds this returns even if the loader is still running; the process is
-            // not stopped.
-            process.WaitForExit(10000);
+            // After 10 seconds a loader still running is stopped. A loader that ended is waited on
+            // again, so that all its output has reached the handlers.
+            if (process.WaitForExit(10000))
+            {
+                process.WaitForExit();
+            }
+            else
+            {
+                process.Kill();
+            }
+            process.Dispose();
 
+            strBalance = messageStr;
             return strBalance;
         }
 
@@ -541,9 +552,13 @@ namespace DeviceManager.WPF
                                                     {
                                                         MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was not recovered successfully. Please try again", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                                                     }
-                                                    else
+                                                    else if (!isDowngrade)
                                                     {
                                                         MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was not upgraded successfully. Please try again", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                                    }
+                                                    else
+                                                    {
+                                                        MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was not downgraded successfully. Please try again", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                                                     }
                                                 }));
                                             }
@@ -564,9 +579,13 @@ namespace DeviceManager.WPF
                                             {
                                                 MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was recovered successfully but not updated on the portal. Please contact manufacurer to confirm!", "Internet Access", MessageBoxButton.OK, MessageBoxImage.Warning);
                                             }
-                                            else
+                                            else if (!isDowngrade)
                                             {
                                                 MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was upgraded successfully but not updated on the portal. Please contact manufacurer to confirm!", "Internet Access", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                            }
+                                            else
+                                            {
+                                                MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was downgraded successfully but not updated on the portal. Please contact manufacurer to confirm!", "Internet Access", MessageBoxButton.OK, MessageBoxImage.Warning);
                                             }
                                         }));
                                     }

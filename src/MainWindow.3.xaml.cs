@@ -309,14 +309,16 @@ namespace DeviceManager.WPF
                 }
                 catch
                 {
-                    // Failures in the lookup or classification end here with no message and no log
-                    // entry, leaving ConnectedDeviceDetails null.
+                    // Failures in the lookup or classification leave ConnectedDeviceDetails null
+                    // and go on to the logging catch below.
                     ConnectedDeviceDetails = null;
+                    throw;
                 }
             }
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured during the device recovering process. Error: " + ex.ToString());;
+                System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "An error occured during the device recovering process. Please try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -731,7 +731,7 @@ namespace DeviceManager.WPF
 
                         // Only a 27-byte reply with 0xFA at index 9 is treated as normal mode.
                         // Anything else is handled as bootloader mode.
-                        if (testRealTimeData.Length == 27 && testRealTimeData[9] == 0xFA)
+                        if (testRealTimeData != null && testRealTimeData.Length == 27 && testRealTimeData[9] == 0xFA)
                         {
                             //not bootloader mode
                             if ((bool)this.Dispatcher.Invoke(new Func<bool>(() => this.deviceControllerPanel.IsVisible)) == true && this.ProductInfo != null)

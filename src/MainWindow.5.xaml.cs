@@ -96,8 +96,9 @@ namespace DeviceManager.WPF
                                             // serialNumber3 receives DeviceSerialNumber0.
                                             SaveSerialNumberToDevice(ProductInfo.DeviceSerialNumber3, ProductInfo.DeviceSerialNumber2, ProductInfo.DeviceSerialNumber1, ProductInfo.DeviceSerialNumber0, batchNo, boardSerialNumber);
                                             // The serialise window closes only on the confirmed
-                                            // path, and only after the device write has returned.
-                                            this.Dispatcher.Invoke(() => { if (serialiseWindow != null) { serialiseWindow.Close(); } });
+                                            // path, after the device write has returned, and only
+                                            // when a refused write did not show it again for a retry.
+                                            this.Dispatcher.Invoke(() => { if (serialiseWindow != null && !serialiseWindow.IsVisible) { serialiseWindow.Close(); } });
                                             break;
                                         }
                                     default:
@@ -122,7 +123,7 @@ namespace DeviceManager.WPF
             catch (Exception error)
             {
                 TuningFactory.LogError("An error occured serialising the device. Error: " + error.ToString());
-                this.Dispatcher.Invoke(() => { serialiseWindow.Show(); MessageBox.Show(Application.Current.MainWindow, "An error occured confirming that the serial number is available for serialisation. Please ensure that your internet connection is working and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Warning); });
+                this.Dispatcher.Invoke(() => { if (serialiseWindow != null) { serialiseWindow.Show(); } MessageBox.Show(Application.Current.MainWindow, "An error occured confirming that the serial number is available for serialisation. Please ensure that your internet connection is working and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Warning); });
             }
         }
 
@@ -313,7 +314,15 @@ namespace DeviceManager.WPF
                                                     MessageBox.Show(Application.Current.MainWindow, "The serial number was serialialised successfully to the device but an error occured inserting the device to the portal. Please contact your supplier!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                                                 }
                                             }
+                                            else
+                                            {
+                                                MessageBox.Show(Application.Current.MainWindow, "The serial number was serialialised successfully to the device but an error occured inserting the device to the portal. Please contact your supplier!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                            }
                                         }
+                                    }
+                                    else
+                                    {
+                                        MessageBox.Show(Application.Current.MainWindow, "The serial number was serialialised successfully to the device but an error occured inserting the device to the portal. Please contact your supplier!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                                     }
                                 }
                             }
@@ -335,12 +344,13 @@ namespace DeviceManager.WPF
                 }
                 else
                 {
-                    this.Dispatcher.Invoke(() => { MessageBox.Show(Application.Current.MainWindow, "The save operation was not successful. Please try again!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning); statusLabel.Content = "Save was not successful. Please try again."; SetConnectionImage("pending"); });
+                    this.Dispatcher.Invoke(() => { MessageBox.Show(Application.Current.MainWindow, "The save operation was not successful. Please try again!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning); statusLabel.Content = "Save was not successful. Please try again."; SetConnectionImage("pending"); if (serialiseWindow != null) { serialiseWindow.Show(); } });
                 }
             }
             catch (Exception error)
             {
                 TuningFactory.LogError("An error occured during a major flash process. Error: " + error.ToString());
+                this.Dispatcher.Invoke(() => { MessageBox.Show(Application.Current.MainWindow, "An error occured serialising the device. Please try again!", "Error", MessageBoxButton.OK, MessageBoxImage.Error); if (serialiseWindow != null) { serialiseWindow.Show(); } });
             }
 
             // These two lines run after the try/catch, so the connection flag is released even
@@ -549,7 +559,11 @@ namespace DeviceManager.WPF
                 }
                 else
                 {
-                    if (ConnectedDeviceDetails.Blacklisted)
+                    if (ConnectedDeviceDetails == null)
+                    {
+                        MessageBox.Show(Application.Current.MainWindow, "The device cannot be downgraded due to an internet connection not being present. Please connect to the internet and try again.", "Internet Connection", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
+                    else if (ConnectedDeviceDetails.Blacklisted)
                     {
                         MessageBox.Show(Application.Current.MainWindow, "The device is locked. Device will not be downgraded! Please contact your service provider with any enquiries.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }

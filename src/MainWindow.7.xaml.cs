@@ -52,11 +52,14 @@ namespace DeviceManager.WPF
                         _assembly = Assembly.GetExecutingAssembly();
                         string[] names = _assembly.GetManifestResourceNames();
                         _imageStream = _assembly.GetManifestResourceStream(Array.FindAll(names, (s) => s.Contains("Alvivo Device Mannaging 24_10_2018.chm"))[0]);
-                        if (_imageStream != null)
+                        using (_imageStream)
                         {
-                            using (var fileStream = new FileStream(manualFilePath, FileMode.Create, FileAccess.Write))
+                            if (_imageStream != null)
                             {
-                                _imageStream.CopyTo(fileStream);
+                                using (var fileStream = new FileStream(manualFilePath, FileMode.Create, FileAccess.Write))
+                                {
+                                    _imageStream.CopyTo(fileStream);
+                                }
                             }
                         }
                     }
@@ -74,6 +77,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {   //log the failed opening the manual
                 TuningFactory.LogError("An error occured opening the manual documentation. Error: " + ex.ToString());
+                MessageBox.Show(Application.Current.MainWindow, "An error occured opening the manual documentation.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -425,7 +429,7 @@ namespace DeviceManager.WPF
 
                     string deviceSerialNumber = "";
 
-                    if (ProductInfo.FlashSerialNumber0 != 255 && ProductInfo.FlashSerialNumber1 != 255 && ProductInfo.FlashSerialNumber2 != 255)
+                    if (ProductInfo != null && ProductInfo.FlashSerialNumber0 != 255 && ProductInfo.FlashSerialNumber1 != 255 && ProductInfo.FlashSerialNumber2 != 255)
                     {
                         deviceSerialNumber = ProductInfo.DeviceSerialNumber3.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber2.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber1.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber0.ToString().PadLeft(3, '0');
                         string flashSerial = ProductInfo.FlashSerialNumber2.ToString().PadLeft(3, '0') + " " + ProductInfo.FlashSerialNumber1.ToString().PadLeft(3, '0') + " " + ProductInfo.FlashSerialNumber0.ToString().PadLeft(3, '0');

@@ -225,24 +225,19 @@ namespace DeviceManager.WPF
                 //make sure that the apllication is not started offscreen
                 this.Left = System.Convert.ToDouble(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("WindowLocationX", TypeCode.Double));
                 this.Top = System.Convert.ToDouble(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("WindowLocationY", TypeCode.Double));
-                // The off-screen check runs only when a monitor lies left of the primary, which
-                // makes VirtualScreenLeft negative. In that case a saved top or left beyond the
-                // virtual desktop's top or left edge moves the window to 0,0 on the primary. Only
-                // those two edges are compared.
-                if (SystemParameters.VirtualScreenLeft < 0)
+                // A saved top or left outside the virtual desktop, as after a monitor was
+                // detached, moves the window to 0,0 on the primary.
+                // Handle extended screens both above and below
+                if (this.Top < SystemParameters.VirtualScreenTop || this.Top >= SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight)
                 {
-                    // Handle extended screens both above and below
-                    if (this.Top < SystemParameters.VirtualScreenTop)
-                    {
-                        this.Top = 0;
-                        this.Left = 0;
-                    }
-                    if (this.Left < SystemParameters.VirtualScreenLeft)
-                    {
-                        this.Top = 0;
-                        this.Left = 0;
-                    }                 
+                    this.Top = 0;
+                    this.Left = 0;
                 }
+                if (this.Left < SystemParameters.VirtualScreenLeft || this.Left >= SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth)
+                {
+                    this.Top = 0;
+                    this.Left = 0;
+                }                 
 
                 // Set device image
                 System.Windows.Media.ImageSource deviceImage = (System.Windows.Media.ImageSource)TuningLibrary.BL.Methods.SharedDeviceMethods.GetTunerImage(ApplicationBranding.CustomerCode);

@@ -480,6 +480,16 @@ namespace DeviceManager.WPF
         {
             try
             {
+                if (ec.Error != null || ec.Cancelled)
+                {
+                    TuningFactory.LogError("An error occured downloading the firmware from the web! Error: " + ec.Error);
+                    this.Dispatcher.Invoke(new Action(() => {
+                        loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
+                        MessageBox.Show(Application.Current.MainWindow, "The firmware was not downloaded from the web. Please ensure that you have an internet connection and try again!", "Download Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }));
+                    return;
+                }
+
                 this.Dispatcher.Invoke(new Action(() => {
                     statusLabel.Content = "Uploading firmware...";
                     loadingPleaseWaitPanel.Visibility = Visibility.Visible;
@@ -659,7 +669,7 @@ namespace DeviceManager.WPF
         public void StartConnectionAgain()
         {
             try { 
-                if (ConnectionThread == null)
+                if (ConnectionThread != null && ConnectionThread.IsAlive)
                 {
                     BreakOutOfConnectionLoop = true;
                     PauseDeviceConnectionThread = false;
