@@ -118,8 +118,6 @@ namespace DeviceManager.WPF
             // Both streams feed the same messageStr, in the order their events are marshalled.
             process.ErrorDataReceived += process_ErrorDataReceived;
 
-            strBalance = String.Empty;
-
             process.Start();
             // Asynchronous reads must begin after Start and before waiting, or the handlers never
             // fire.
@@ -138,8 +136,7 @@ namespace DeviceManager.WPF
             }
             process.Dispose();
 
-            strBalance = messageStr;
-            return strBalance;
+            return messageStr;
         }
 
         /// <summary>
@@ -520,8 +517,6 @@ namespace DeviceManager.WPF
                                     // acknowledged the command.
                                     if (webResponse.StatusCode == HttpStatusCode.OK)
                                     {
-                                        WebHeaderCollection myWebHeaderCollection =
-                                            webResponse.Headers;
                                         // Encoding.Default is the machine's ANSI code page on .NET
                                         // Framework, not UTF-8.
                                         Encoding enc = System.Text.Encoding.Default;
@@ -603,9 +598,6 @@ namespace DeviceManager.WPF
                                 {
                                     if (webResponse.StatusCode == HttpStatusCode.OK)
                                     {
-                                        WebHeaderCollection myWebHeaderCollection =
-                                            webResponse.Headers;
-
                                         Encoding enc = System.Text.Encoding.Default;
 
                                         using (StreamReader sr = new StreamReader(webResponse.GetResponseStream(), enc))

@@ -256,8 +256,6 @@ namespace DeviceManager.WPF
                                                 continueCOMDelay = true;
                                             }
 
-                                            double deviceVersion = Convert.ToDouble(newProductInfo.SoftwareVersion.ToString() + "." + newProductInfo.ProtocolVersion.ToString());
-
                                             // Serial bytes run most significant first, each padded
                                             // to 3 digits. For example, 1, 20, 5 and 255 give "001
                                             // 020 005 255".
@@ -694,7 +692,7 @@ namespace DeviceManager.WPF
                 // Each newly opened device starts with the full allowance of failed polls.
                 this.PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", System.TypeCode.Int32));
 
-                List<HardwareReleaseType> hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
+                TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
                 SetConnectionImage("connected");
                 this.Dispatcher.Invoke(new Action(this.ClearControlsToDefaults));
                 this.Dispatcher.Invoke(new Action(() =>

@@ -849,12 +849,7 @@ namespace DeviceManager.WPF
                         // lets the checks continue.
                         Device oldDevice = SharedDeviceMethods.GetPortalDetails(this.PortalWCFUrl, theUsedSerialNumber, true, ProductInfo.CalculatedHardwareReleaseID, false);
 
-                        bool connectionError = false;
-
-                        if (oldDevice == null)
-                            connectionError = true;
-
-                        if (oldDevice != null && connectionError == false)
+                        if (oldDevice != null)
                         {
                             this.codeSpaceErasedLabel.Visibility = Visibility.Visible;
                             this.codeSpaceErasedLabel.Content = "Upgrade not possible. Error code: 2";

@@ -54,8 +54,6 @@ namespace DeviceManager.WPF
                     // covers any other status that is not OK.
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        WebHeaderCollection header = response.Headers;
-
                         // ASCIIEncoding.Default is Encoding.Default, which is the system's ANSI
                         // code page, not ASCII.
                         var encoding = ASCIIEncoding.Default;
@@ -282,8 +280,6 @@ namespace DeviceManager.WPF
                                 {
                                     if (response.StatusCode == HttpStatusCode.OK)
                                     {
-                                        WebHeaderCollection header = response.Headers;
-
                                         var encoding = ASCIIEncoding.Default;
                                         using (var reader = new System.IO.StreamReader(response.GetResponseStream(), encoding))
                                         {

@@ -50,7 +50,6 @@ namespace DeviceManager.WPF
         private string SecurityWCFUrl = "http://localhost:8731/Design_Time_Addresses/Security.WCF/SecurityService.svc";
         private DateTime lastActiveConnectionTime = DateTime.Now;
         private bool resetComs = true;
-        private string strBalance = "";
         private string messageStr = "";
         private string useFirmwareFileName = "";
         public MainWindow()

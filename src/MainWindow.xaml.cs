@@ -230,10 +230,7 @@ namespace DeviceManager.WPF
         {
             using (Graphics g = e.Graphics)
             {
-                using (System.Drawing.Font courierNewFont = new System.Drawing.Font("Arial", 12))
-                {
-                    g.DrawImage(barcodeImg, 0, 10);
-                }
+                g.DrawImage(barcodeImg, 0, 10);
             }
         }
         #endregion
@@ -282,8 +279,6 @@ namespace DeviceManager.WPF
                             {
                                 if (responseSys.StatusCode == HttpStatusCode.OK)
                                 {
-                                    //Get the response headers
-                                    WebHeaderCollection headers = responseSys.Headers;
                                     Encoding encoding = Encoding.Default;
                                     using (StreamReader sr = new StreamReader(responseSys.GetResponseStream(), encoding))
                                     {
@@ -332,7 +327,7 @@ namespace DeviceManager.WPF
                 Sys.MobileCapable = false;
                 byte[] sysData = TuningLibrary.BL.Methods.SharedDeviceMethods.BuildClassificationV4(Sys, prInfo);
                 Command sysDevice = new Command(TuningLibrary.BL.Enum.Shared.CommandType.DeviceClassification, sysData);
-                byte[] sysReceived = conn.WriteToSerial(sysDevice, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
+                conn.WriteToSerial(sysDevice, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
             }
             catch (Exception ex)
             {
