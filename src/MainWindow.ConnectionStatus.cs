@@ -62,25 +62,25 @@ namespace DeviceManager.WPF
                         {
                             // Invoke is synchronous, so each pass waits for the UI thread before
                             // sleeping.
-                            this.Dispatcher.Invoke((Action)(() =>
+                            this.Dispatcher.Invoke(() =>
                             {
                                 internetPresentLabel.Foreground = Brushes.Green;
                                 internetPresentLabel.Content = "Portal Online";
 
                                 uploadFirmwareButton.IsEnabled = true;
                                 assignDeviceButton.IsEnabled = true;
-                            }));
+                            });
                         }
                         else
                         {
-                            this.Dispatcher.Invoke((Action)(() =>
+                            this.Dispatcher.Invoke(() =>
                             {
                                 internetPresentLabel.Foreground = Brushes.Red;
                                 internetPresentLabel.Content = "Portal Offline";
 
                                 uploadFirmwareButton.IsEnabled = false;
                                 assignDeviceButton.IsEnabled = false;
-                            }));
+                            });
                         }
                     }
                 }
@@ -88,14 +88,14 @@ namespace DeviceManager.WPF
                 {
                     // Any failure, whether timeout, name lookup or error status, disables both
                     // portal buttons. Keep this block identical to the else branch above.
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         internetPresentLabel.Foreground = Brushes.Red;
                         internetPresentLabel.Content = "Portal Offline";
 
                         uploadFirmwareButton.IsEnabled = false;
                         assignDeviceButton.IsEnabled = false;
-                    }));
+                    });
                 }
 
                 Thread.Sleep(1000);
@@ -127,7 +127,7 @@ namespace DeviceManager.WPF
 
                 // Hides the file and device actions and returns to the information tab, so no
                 // device action stays visible once the readings are cleared.
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     fileMenu.Visibility = Visibility.Hidden;
                     fileOpenButton.Visibility = Visibility.Hidden;
@@ -139,7 +139,7 @@ namespace DeviceManager.WPF
                     assignDeviceButton.Visibility = Visibility.Hidden;
                     serialiseDeviceButton.Visibility = Visibility.Hidden;
                     printBarcodeButton.Visibility = Visibility.Hidden;
-                }));
+                });
             }
             catch (Exception ex)
             {
@@ -157,7 +157,7 @@ namespace DeviceManager.WPF
                 switch (mode.ToLower())
                 {
                     case "connected":
-                        connectionPictureBox.Dispatcher.Invoke((Action)(() =>
+                        connectionPictureBox.Dispatcher.Invoke(() =>
                         {
                             BitmapImage image = new BitmapImage();
                             image.BeginInit();
@@ -171,25 +171,25 @@ namespace DeviceManager.WPF
                             // when it already held Forever.
                             ImageBehavior.SetRepeatBehavior(connectionPictureBox, new System.Windows.Media.Animation.RepeatBehavior(0));
                             ImageBehavior.SetRepeatBehavior(connectionPictureBox, System.Windows.Media.Animation.RepeatBehavior.Forever);
-                        }));
+                        });
 
-                        connectDeviceButtonImage.Dispatcher.Invoke((Action)(() =>
+                        connectDeviceButtonImage.Dispatcher.Invoke(() =>
                         {
                             connectDeviceButtonImage.Source = new BitmapImage(new Uri("pack://application:,,,/DeviceManager.WPF;component/Resources/Connect32x32.png"));
-                        }));
+                        });
 
                         // Unlike pending and disconnected, this branch leaves
                         // connectionStatusLabel unchanged.
-                        connectionStatusButtonImage.Dispatcher.Invoke((Action)(() =>
+                        connectionStatusButtonImage.Dispatcher.Invoke(() =>
                         {
                             connectionStatusButtonImage.Source = new BitmapImage(new Uri("pack://application:,,,/DeviceManager.WPF;component/Resources/Connect16x16.png"));
-                        }));
+                        });
 
                         break;
 
                     case "pending":
                         // Pending and disconnected differ only in the GIF shown.
-                        connectionPictureBox.Dispatcher.Invoke((Action)(() =>
+                        connectionPictureBox.Dispatcher.Invoke(() =>
                         {
                             BitmapImage image = new BitmapImage();
                             image.BeginInit();
@@ -200,23 +200,23 @@ namespace DeviceManager.WPF
 
                             ImageBehavior.SetRepeatBehavior(connectionPictureBox, new System.Windows.Media.Animation.RepeatBehavior(0));
                             ImageBehavior.SetRepeatBehavior(connectionPictureBox, System.Windows.Media.Animation.RepeatBehavior.Forever);
-                        }));
+                        });
 
-                        connectDeviceButtonImage.Dispatcher.Invoke((Action)(() =>
+                        connectDeviceButtonImage.Dispatcher.Invoke(() =>
                         {
                             connectDeviceButtonImage.Source = new BitmapImage(new Uri("pack://application:,,,/DeviceManager.WPF;component/Resources/Disconnected32x32.png"));
-                        }));
+                        });
 
-                        connectionStatusButtonImage.Dispatcher.Invoke((Action)(() =>
+                        connectionStatusButtonImage.Dispatcher.Invoke(() =>
                         {
                             connectionStatusLabel.Content = "No device connected.";
                             connectionStatusButtonImage.Source = new BitmapImage(new Uri("pack://application:,,,/DeviceManager.WPF;component/Resources/Disconnected16x16.png"));
-                        }));
+                        });
 
                         break;
 
                     case "disconnected":
-                        connectionPictureBox.Dispatcher.Invoke((Action)(() =>
+                        connectionPictureBox.Dispatcher.Invoke(() =>
                         {
                             BitmapImage image = new BitmapImage();
                             image.BeginInit();
@@ -227,18 +227,18 @@ namespace DeviceManager.WPF
 
                             ImageBehavior.SetRepeatBehavior(connectionPictureBox, new System.Windows.Media.Animation.RepeatBehavior(0));
                             ImageBehavior.SetRepeatBehavior(connectionPictureBox, System.Windows.Media.Animation.RepeatBehavior.Forever);
-                        }));
+                        });
 
-                        connectDeviceButtonImage.Dispatcher.Invoke((Action)(() =>
+                        connectDeviceButtonImage.Dispatcher.Invoke(() =>
                         {
                             connectDeviceButtonImage.Source = new BitmapImage(new Uri("pack://application:,,,/DeviceManager.WPF;component/Resources/Disconnected32x32.png"));
-                        }));
+                        });
 
-                        connectionStatusButtonImage.Dispatcher.Invoke((Action)(() =>
+                        connectionStatusButtonImage.Dispatcher.Invoke(() =>
                         {
                             connectionStatusLabel.Content = "No device connected.";
                             connectionStatusButtonImage.Source = new BitmapImage(new Uri("pack://application:,,,/DeviceManager.WPF;component/Resources/Disconnected16x16.png"));
-                        }));
+                        });
 
                         break;
                 }

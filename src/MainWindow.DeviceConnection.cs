@@ -141,7 +141,7 @@ namespace DeviceManager.WPF
 
                                     // Any name without "COM" in it, in any case, opens the fixed
                                     // socket endpoint, whatever the name says.
-                                    if (comportName.ToString().ToUpper().Contains("COM"))
+                                    if (comportName.ToUpper().Contains("COM"))
                                     {
                                         conFactory = new ConnectionFactory(comportName);
                                         // A port that fails to open is closed and dropped. It then
@@ -186,7 +186,7 @@ namespace DeviceManager.WPF
                                             // which falls in [3.5, 4) and hands off to the older
                                             // application.
                                             double newProductVersion = Convert.ToDouble(newProductInfo.SoftwareVersion.ToString() + "." + newProductInfo.ProtocolVersion.ToString());
-                                            if (newProductVersion < Convert.ToDouble(4) && newProductVersion >= Convert.ToDouble(3.5))
+                                            if (newProductVersion < 4 && newProductVersion >= 3.5)
                                             {
                                                 //it is a V3.6 controller
                                                 this.Dispatcher.Invoke(new Action(() =>
@@ -563,7 +563,7 @@ namespace DeviceManager.WPF
                                         // and realtime data is processed only while the tester tab
                                         // is visible. Otherwise each read only refreshes
                                         // lastActiveConnectionTime.
-                                        if ((Visibility)this.Dispatcher.Invoke(new Func<Visibility>(() => this.testerTabPage.Visibility)) == Visibility.Visible)
+                                        if (this.Dispatcher.Invoke(new Func<Visibility>(() => this.testerTabPage.Visibility)) == Visibility.Visible)
                                         {
                                             this.PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", System.TypeCode.Int32));
 
@@ -732,7 +732,7 @@ namespace DeviceManager.WPF
                         if (testRealTimeData != null && testRealTimeData.Length == 27 && testRealTimeData[9] == 0xFA)
                         {
                             //not bootloader mode
-                            if ((bool)this.Dispatcher.Invoke(new Func<bool>(() => this.deviceControllerPanel.IsVisible)) == true && this.ProductInfo != null)
+                            if (this.Dispatcher.Invoke(new Func<bool>(() => this.deviceControllerPanel.IsVisible)) == true && this.ProductInfo != null)
                             {
                                 // If the same device was already shown, its data is reloaded only
                                 // when its SoftwareVersion has changed.

@@ -296,7 +296,7 @@ namespace DeviceManager.WPF
                 // Only exceptions from reading or walking the table land here. Exceptions inside
                 // the panel update are logged in ProcessTableLimitDataSet.
                 this.Dispatcher.Invoke(new Action(() => MessageBox.Show(System.Windows.Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact " +
-                    "your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error)));
+                    "your service provider. Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error)));
                 return false;
             }
         }
@@ -858,7 +858,7 @@ namespace DeviceManager.WPF
                             return;
                         }
 
-                        if ((this.ConnectedDeviceDetails.OldSerialNo == null || this.ConnectedDeviceDetails.OldSerialNo.ToString().Trim() == ""))
+                        if ((this.ConnectedDeviceDetails.OldSerialNo == null || this.ConnectedDeviceDetails.OldSerialNo.Trim() == ""))
                         {
                             // An upgrade is offered only when the portal and the device both
                             // report FirmwareNumberLocked as 0 and HardwareClassID is above 0.

@@ -150,7 +150,7 @@ namespace DeviceManager.WPF
 
                 //Get base directory and list all sub-directories
                 string rootDirURL = @"http://alvivo.example/brand/";
-                string currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                string currentDirExists = AppDomain.CurrentDomain.BaseDirectory;
 
                 List<string> rootDir = SharedDeviceMethods.ListDirectoryFolders(rootDirURL);
                 if (rootDir != null && rootDir.Count > 0)
@@ -166,7 +166,7 @@ namespace DeviceManager.WPF
                             downloadMatch = dir.LastOrDefault(s => (s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion)));
                             compareMatch = downloadMatch == null ? "" : downloadMatch.Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V", "").Replace(ReleaseVersion, "").Replace(".", "");
 
-                            if ((downloadMatch != null) && (downloadMatch.Trim() != "") && Convert.ToInt32(compareMatch) > Convert.ToInt32(ChangeSetNo))
+                            if ((downloadMatch != null) && (downloadMatch.Trim() != "") && Convert.ToInt32(compareMatch) > ChangeSetNo)
                             {
                                 //Found a match - Download the installation file
                                 this.Dispatcher.Invoke(new Action(() =>
@@ -180,10 +180,10 @@ namespace DeviceManager.WPF
 
                                         if (window.ShowDialog() == true)
                                         {
-                                            currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                                            currentDirExists = AppDomain.CurrentDomain.BaseDirectory;
                                             var exeInZip = Directory.GetFiles(currentDirExists, "*.exe").ToList().LastOrDefault(s => (s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion)));
                                             var configFileCurrentLocation = AppDomain.CurrentDomain.BaseDirectory + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
-                                            var configFileNewLocation = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe.config";
+                                            var configFileNewLocation = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe.config";
                                             if (File.Exists(configFileNewLocation))
                                             {
                                                 File.Delete(configFileNewLocation);
@@ -191,7 +191,7 @@ namespace DeviceManager.WPF
                                             File.Copy(configFileCurrentLocation, configFileNewLocation);
 
                                             MessageBox.Show(Application.Current.MainWindow, @"Thank you for downloading the latest version. Your configuration has been saved to the latest version." + System.Environment.NewLine + System.Environment.NewLine +
-                                                " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe)." + System.Environment.NewLine + System.Environment.NewLine +
+                                                " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe)." + System.Environment.NewLine + System.Environment.NewLine +
                                               "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + System.Environment.NewLine + System.Environment.NewLine +
                                               "This version will now close.", "Completed", MessageBoxButton.OK, MessageBoxImage.Information);
                                             Environment.Exit(1);
@@ -366,7 +366,7 @@ namespace DeviceManager.WPF
                         //we are here because the limit table failed to be read! 
                         LimitRead = false;
 
-                        if ((bool)this.Dispatcher.Invoke(new Func<bool>(() => deviceControllerPanel.IsVisible)))
+                        if (this.Dispatcher.Invoke(new Func<bool>(() => deviceControllerPanel.IsVisible)))
                         {
                             if (i >= 3)
                             {

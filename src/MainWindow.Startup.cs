@@ -112,7 +112,7 @@ namespace DeviceManager.WPF
             {
                 // Any startup failure is shown here, including a failed settings read or an error
                 // from the terms dialog. The constructor still returns normally.
-                MessageBox.Show(App.Current.MainWindow, "An error occured starting up the application. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(App.Current.MainWindow, "An error occured starting up the application. Please contact your service provider. Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -130,7 +130,7 @@ namespace DeviceManager.WPF
                 if (bindAll)
                 {
                     // Loading indicator color
-                    waitAnimationColor.AnimationFill = new SolidColorBrush(Color.FromRgb(Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(Convert.ToChar(","))[0]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(Convert.ToChar(","))[1]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(Convert.ToChar(","))[2])));
+                    waitAnimationColor.AnimationFill = new SolidColorBrush(Color.FromRgb(Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[0]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[1]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[2])));
                     // In bindAll mode a bad color value throws before these lines, so the
                     // Bluetooth settings are left unread and the error is only logged.
                     ApplicationDataViewModel.BluetoothDevice = System.Convert.ToBoolean(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("BluetoothDevice", TypeCode.String).ToString());
@@ -144,7 +144,7 @@ namespace DeviceManager.WPF
                             // The color is stored as "R,G,B", for example "0,120,215". The setting
                             // is read once per channel, and each part must parse to 0–255 or
                             // ToByte throws and the catch only logs it.
-                            waitAnimationColor.AnimationFill = new SolidColorBrush(Color.FromRgb(Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(Convert.ToChar(","))[0]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(Convert.ToChar(","))[1]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(Convert.ToChar(","))[2])));
+                            waitAnimationColor.AnimationFill = new SolidColorBrush(Color.FromRgb(Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[0]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[1]), Convert.ToByte(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", TypeCode.String).ToString().Split(',')[2])));
                             break;
                         case "BluetoothDevice":
                             ApplicationDataViewModel.BluetoothDevice = System.Convert.ToBoolean(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("BluetoothDevice", TypeCode.String).ToString());
@@ -285,7 +285,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningLibrary.BL.Factories.Tuning.TuningFactory.LogError("An error occured starting up the application Method. Please contact your service provider. Error: " + ex.Message.ToString() + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "") + ". Total: " + ex.ToString());
+                TuningLibrary.BL.Factories.Tuning.TuningFactory.LogError("An error occured starting up the application Method. Please contact your service provider. Error: " + ex.Message + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "") + ". Total: " + ex.ToString());
             }
         }
 
@@ -302,11 +302,11 @@ namespace DeviceManager.WPF
                     // With ReleaseVersion "4.0", ChangeSetNo 41 and an empty DevelopmentNo this
                     // reads "V4.0.41", then " Beta " and the release date. DevelopmentNo is
                     // appended with no separator.
-                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString() + " Beta " + ReleaseDate;
+                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo + " Beta " + ReleaseDate;
                 }
                 else
                 {
-                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString() + " " + ReleaseDate;
+                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo + " " + ReleaseDate;
                 }
             }
             catch (Exception ex)
@@ -514,7 +514,7 @@ namespace DeviceManager.WPF
                     // return stops a Shift+F9 press from also re-sending the last file.
                     return;
                 }
-                if (DeviceConnectionLive && uploadFirmwareButton.Visibility == System.Windows.Visibility.Visible && LastOpenedFirmware != null && LastOpenedFirmware.ToString().Trim() != "" && deviceControllerPanel.Visibility == System.Windows.Visibility.Visible && ExKey == Key.F9)
+                if (DeviceConnectionLive && uploadFirmwareButton.Visibility == System.Windows.Visibility.Visible && LastOpenedFirmware != null && LastOpenedFirmware.Trim() != "" && deviceControllerPanel.Visibility == System.Windows.Visibility.Visible && ExKey == Key.F9)
                 {
                     // The file is checked at key press, since it may have been moved or deleted
                     // after it was chosen.
