@@ -47,18 +47,18 @@ namespace DeviceManager.WPF
                     if (!File.Exists(manualFilePath))
                     {
                         Assembly _assembly;
-                        System.IO.Stream _imageStream;
+                        System.IO.Stream _manualStream;
 
                         _assembly = Assembly.GetExecutingAssembly();
                         string[] names = _assembly.GetManifestResourceNames();
-                        _imageStream = _assembly.GetManifestResourceStream(Array.FindAll(names, (s) => s.Contains("Alvivo Device Mannaging 24_10_2018.chm"))[0]);
-                        using (_imageStream)
+                        _manualStream = _assembly.GetManifestResourceStream(Array.FindAll(names, (s) => s.Contains("Alvivo Device Mannaging 24_10_2018.chm"))[0]);
+                        using (_manualStream)
                         {
-                            if (_imageStream != null)
+                            if (_manualStream != null)
                             {
                                 using (var fileStream = new FileStream(manualFilePath, FileMode.Create, FileAccess.Write))
                                 {
-                                    _imageStream.CopyTo(fileStream);
+                                    _manualStream.CopyTo(fileStream);
                                 }
                             }
                         }
@@ -87,7 +87,7 @@ namespace DeviceManager.WPF
             {
                 if (SettingsForm == null)
                 {
-                    SettingsForm = new Settings(false, false, false, false, false, null, () => CloseSettingsFormCallback(), (isHillHoldActive, tunerName) => SetupUICallback(isHillHoldActive, tunerName), ApplicationBranding.CustomerCode, null, "DeviceManager");
+                    SettingsForm = new Settings(false, false, false, false, false, null, () => CloseSettingsFormCallback(), (bindAll, propertyName) => SetupUICallback(bindAll, propertyName), ApplicationBranding.CustomerCode, null, "DeviceManager");
                     SettingsForm.Owner = this;
                     SettingsForm.ShowDialog();
                 }
@@ -150,7 +150,7 @@ namespace DeviceManager.WPF
 
                 //Get base directory and list all sub-directories
                 string rootDirURL = @"http://alvivo.example/brand/";
-                string currentDirExists = AppDomain.CurrentDomain.BaseDirectory;
+                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
                 List<string> rootDir = SharedDeviceMethods.ListDirectoryFolders(rootDirURL);
                 if (rootDir != null && rootDir.Count > 0)
@@ -180,8 +180,8 @@ namespace DeviceManager.WPF
 
                                         if (window.ShowDialog() == true)
                                         {
-                                            currentDirExists = AppDomain.CurrentDomain.BaseDirectory;
-                                            var exeInZip = Directory.GetFiles(currentDirExists, "*.exe").ToList().LastOrDefault(s => (s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion)));
+                                            baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                                            var exeInZip = Directory.GetFiles(baseDirectory, "*.exe").ToList().LastOrDefault(s => (s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion)));
                                             var configFileCurrentLocation = AppDomain.CurrentDomain.BaseDirectory + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
                                             var configFileNewLocation = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe.config";
                                             if (File.Exists(configFileNewLocation))

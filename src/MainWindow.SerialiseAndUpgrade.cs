@@ -46,30 +46,29 @@ namespace DeviceManager.WPF
                 // 200".
                 String serialNumber = ProductInfo.DeviceSerialNumber3.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber2.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber1.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber0.ToString().PadLeft(3, '0');
 
-                HttpWebRequest requestWebWcfTokenService = WebRequest.Create(PortalWCFUrl + "/ConfirmSerialiseDeviceV4?hardwareReleaseTypeID=" + ProductInfo.CalculatedHardwareReleaseID.ToString() + "&serialNumber=" + serialNumber + "&logUserID=" + this.SessionUser.UserID.ToString() + "&boardSerialNumber=" + boardSerialNumber) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(PortalWCFUrl + "/ConfirmSerialiseDeviceV4?hardwareReleaseTypeID=" + ProductInfo.CalculatedHardwareReleaseID.ToString() + "&serialNumber=" + serialNumber + "&logUserID=" + this.SessionUser.UserID.ToString() + "&boardSerialNumber=" + boardSerialNumber) as HttpWebRequest;
 
-                using (HttpWebResponse response = (HttpWebResponse)requestWebWcfTokenService.GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     // GetResponse throws for error statuses, so those reach the catch. This branch
                     // covers any other status that is not OK.
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        // ASCIIEncoding.Default is Encoding.Default, which is the system's ANSI
-                        // code page, not ASCII.
-                        var encoding = ASCIIEncoding.Default;
+                        // Encoding.Default is the system's ANSI code page.
+                        var encoding = Encoding.Default;
                         using (var reader = new System.IO.StreamReader(response.GetResponseStream(), encoding))
                         {
                             var result = reader.ReadToEnd();
-                            IntResponse isSuccess = JsonConvert.DeserializeObject<IntResponse>(result);
+                            IntResponse intResultValue = JsonConvert.DeserializeObject<IntResponse>(result);
                             // An unsuccessful response is reported as a connection problem. The
                             // serialise window is shown again so the user can retry.
-                            if (isSuccess.Success == true)
+                            if (intResultValue.Success == true)
                             {
                                 // The portal's value codes are -2 for a board serial already in
                                 // use, -1 for a device that already exists, 0 for a confirmation
                                 // error and 1 for confirmed. Any other value is reported as a
                                 // failed service call. Only 1 goes on to write to the device.
-                                switch (isSuccess.Value)
+                                switch (intResultValue.Value)
                                 {
                                     case -2:
                                         {
@@ -274,20 +273,20 @@ namespace DeviceManager.WPF
                                 // than the values passed in.
                                 string serialNumber = ProductInfo.DeviceSerialNumber3.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber2.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber1.ToString().PadLeft(3, '0') + " " + ProductInfo.DeviceSerialNumber0.ToString().PadLeft(3, '0');
 
-                                HttpWebRequest requestWebWcfTokenService = WebRequest.Create(PortalWCFUrl + "/insertSerialiseDeviceV4?hardwareReleaseTypeID=" + ProductInfo.CalculatedHardwareReleaseID.ToString() + "&serialNumber=" + serialNumber + "&logUserID=" + this.SessionUser.UserID.ToString() + "&batchNo=" + batchNo + "&boardSerialNumber=" + boardSerialNumber) as HttpWebRequest;
+                                HttpWebRequest request = WebRequest.Create(PortalWCFUrl + "/insertSerialiseDeviceV4?hardwareReleaseTypeID=" + ProductInfo.CalculatedHardwareReleaseID.ToString() + "&serialNumber=" + serialNumber + "&logUserID=" + this.SessionUser.UserID.ToString() + "&batchNo=" + batchNo + "&boardSerialNumber=" + boardSerialNumber) as HttpWebRequest;
 
-                                using (HttpWebResponse response = (HttpWebResponse)requestWebWcfTokenService.GetResponse())
+                                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                                 {
                                     if (response.StatusCode == HttpStatusCode.OK)
                                     {
-                                        var encoding = ASCIIEncoding.Default;
+                                        var encoding = Encoding.Default;
                                         using (var reader = new System.IO.StreamReader(response.GetResponseStream(), encoding))
                                         {
                                             var result = reader.ReadToEnd();
-                                            IntResponse isSuccess = JsonConvert.DeserializeObject<IntResponse>(result);
-                                            if (isSuccess.Success == true)
+                                            IntResponse intResultValue = JsonConvert.DeserializeObject<IntResponse>(result);
+                                            if (intResultValue.Success == true)
                                             {
-                                                if (isSuccess.Value == 1)
+                                                if (intResultValue.Value == 1)
                                                 {
                                                     // This nested Invoke is already on the dispatcher
                                                     // thread, so it runs synchronously before the print

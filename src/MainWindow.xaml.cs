@@ -241,12 +241,12 @@ namespace DeviceManager.WPF
             {
                 //Retrieve from local
                 BlacklistedDevices = new List<string>();
-                string localSys = ConfigurationMethods.RetrieveSettings("SystemBLSettings", TypeCode.String);
+                string storedBlacklist = ConfigurationMethods.RetrieveSettings("SystemBLSettings", TypeCode.String);
 
-                if (localSys != "")
+                if (storedBlacklist != "")
                 {
                     //Decrypt the string.
-                    string unencrypted = EncryptionMethods.DecryptString(localSys);
+                    string unencrypted = EncryptionMethods.DecryptString(storedBlacklist);
                     if (unencrypted != "")
                     {
                         BlacklistedDevices = unencrypted.Split(',').ToList<string>();
@@ -261,7 +261,7 @@ namespace DeviceManager.WPF
 
         public void BlackListingDoWork()
         {
-            DateTime sys = DateTime.Now;
+            DateTime nextDownload = DateTime.Now;
             Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
             try
             {
@@ -269,27 +269,27 @@ namespace DeviceManager.WPF
                 {
                     if (ClosingApplication) { break; }
 
-                    if (sys <= DateTime.Now)
+                    if (nextDownload <= DateTime.Now)
                     {
                         //Download the list of blacklisted devices from the WCF
                         try
                         {
-                            HttpWebRequest requestSys = (HttpWebRequest)WebRequest.Create(PortalWCFUrl + "/ListBlacklistedDevices");
-                            using (HttpWebResponse responseSys = (HttpWebResponse)requestSys.GetResponse())
+                            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PortalWCFUrl + "/ListBlacklistedDevices");
+                            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                             {
-                                if (responseSys.StatusCode == HttpStatusCode.OK)
+                                if (response.StatusCode == HttpStatusCode.OK)
                                 {
                                     Encoding encoding = Encoding.Default;
-                                    using (StreamReader sr = new StreamReader(responseSys.GetResponseStream(), encoding))
+                                    using (StreamReader sr = new StreamReader(response.GetResponseStream(), encoding))
                                     {
                                         //Read the response stream and output the response.
                                         string message = JsonConvert.DeserializeObject<string>(sr.ReadToEnd());
-                                        string Sys = TuningLibrary.BL.Methods.EncryptionMethods.DecryptString(message);
-                                        if (Sys != "")
+                                        string blacklist = TuningLibrary.BL.Methods.EncryptionMethods.DecryptString(message);
+                                        if (blacklist != "")
                                         {
                                             //Store locally
                                             TuningLibrary.BL.Methods.ConfigurationMethods.SaveSettings("SystemBLSettings", message);
-                                            BlacklistedDevices = Sys.Split(',').ToList<string>();
+                                            BlacklistedDevices = blacklist.Split(',').ToList<string>();
                                         }
                                     }
                                 }
@@ -300,7 +300,7 @@ namespace DeviceManager.WPF
                             //Do nothing for now.
                         }
 
-                        sys = DateTime.Now.AddMinutes(5);
+                        nextDownload = DateTime.Now.AddMinutes(5);
                     }
 
                     Thread.Sleep(1000);
@@ -316,18 +316,18 @@ namespace DeviceManager.WPF
         {
             try
             {
-                TuningLibrary.BL.Entities.Device.Device Sys = new TuningLibrary.BL.Entities.Device.Device();
+                TuningLibrary.BL.Entities.Device.Device lockedDevice = new TuningLibrary.BL.Entities.Device.Device();
 
-                Sys.CustomerCode = 1;
-                Sys.HardwareClassTypeID = 0;
-                Sys.FirmwareNumberLocked = 255;
-                Sys.FirmwareTypeLocked = 255;
-                Sys.CustomerCode = Convert.ToInt16(ApplicationBranding.CustomerCode);
+                lockedDevice.CustomerCode = 1;
+                lockedDevice.HardwareClassTypeID = 0;
+                lockedDevice.FirmwareNumberLocked = 255;
+                lockedDevice.FirmwareTypeLocked = 255;
+                lockedDevice.CustomerCode = Convert.ToInt16(ApplicationBranding.CustomerCode);
 
-                Sys.MobileCapable = false;
-                byte[] sysData = TuningLibrary.BL.Methods.SharedDeviceMethods.BuildClassificationV4(Sys, prInfo);
-                Command sysDevice = new Command(TuningLibrary.BL.Enum.Shared.CommandType.DeviceClassification, sysData);
-                conn.WriteToSerial(sysDevice, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
+                lockedDevice.MobileCapable = false;
+                byte[] classificationData = TuningLibrary.BL.Methods.SharedDeviceMethods.BuildClassificationV4(lockedDevice, prInfo);
+                Command classificationCommand = new Command(TuningLibrary.BL.Enum.Shared.CommandType.DeviceClassification, classificationData);
+                conn.WriteToSerial(classificationCommand, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
             }
             catch (Exception ex)
             {
