@@ -143,7 +143,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured resetting the real time values. Error: " + ex.ToString());;
+                TuningFactory.LogError("An error occured resetting the real time values. Error: " + ex.ToString());
             }
         }
 
@@ -245,7 +245,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured setting the connection status images. Error: " + ex.ToString());;
+                TuningFactory.LogError("An error occured setting the connection status images. Error: " + ex.ToString());
             }
         }
 
@@ -317,7 +317,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured during the device recovering process. Error: " + ex.ToString());;
+                TuningFactory.LogError("An error occured during the device recovering process. Error: " + ex.ToString());
                 System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "An error occured during the device recovering process. Please try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
